@@ -9,7 +9,10 @@ namespace GaldaZa.Launcher.Core;
 public sealed record HdProgress(
     string  Message,
     long    Done  = 0,
-    long    Total = 0);
+    long    Total = 0,
+    long    FileDone  = 0,
+    long    FileTotal = 0,
+    double  BytesPerSecond = 0);
 
 /// <summary>Final result of a restore operation.</summary>
 public sealed record HdRestoreResult(
@@ -27,7 +30,9 @@ public sealed class HdFileRecord
     public string Url      { get; set; } = "";
     public long   Size     { get; set; }
     public string Sha256   { get; set; } = "";
-    public string? ETag    { get; set; }
+    public string? Etag    { get; set; }
+    /// <summary>Bytes of this file on disk so far.</summary>
+    public long   Downloaded { get; set; }
     public bool   Complete { get; set; }
 }
 

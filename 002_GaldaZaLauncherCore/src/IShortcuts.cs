@@ -8,6 +8,6 @@ namespace GaldaZa.Launcher.Core
         /// <summary>The shortcut's target path, or null if it cannot be read.</summary>
         string? GetTarget(string lnkPath);
         /// <summary>Creates or overwrites a shortcut.</summary>
-        void Create(string lnkPath, string targetExe, string workingDir, string description);
+        void Create(string lnkPath, string targetPath, string workingDir, string description);
     }
 }
