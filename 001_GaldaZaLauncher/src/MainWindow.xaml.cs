@@ -55,17 +55,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Runs one action with the controls disabled. A failure is shown in the log and never ends the
-    /// launcher; the HD status is read again afterwards.</summary>
+    /// launcher.</summary>
     private async Task RunJob(Func<Task> action)
     {
         Actions.IsEnabled = false;
         try { await action(); }
         catch (Exception ex) { AddLog("Error: " + ex.Message); }
-        finally
-        {
-            Actions.IsEnabled = true;
-            RefreshHd();
-        }
+        finally { Actions.IsEnabled = true; }
     }
 
     private async void OnBrowse(object sender, RoutedEventArgs e)
@@ -74,6 +70,7 @@ public partial class MainWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         ClientDir.Text = _cfg.ClientDir = dialog.FolderName;
         await RunJob(() => Task.Run(() => _cfg.Save(ConfigPath)));
+        RefreshHd();
     }
 
     private async void OnUpdate(object sender, RoutedEventArgs e) => await RunJob(async () =>
@@ -90,26 +87,34 @@ public partial class MainWindow : Window
         AddLog($"Client changes reverted: {await Task.Run(patcher.Revert)} files put back.");
     });
 
-    private async void OnHdInstall(object sender, RoutedEventArgs e) => await RunJob(async () =>
+    private async void OnHdInstall(object sender, RoutedEventArgs e)
     {
-        var hd = Hd();
-        var progress = new Progress<HdProgress>(p =>
+        await RunJob(async () =>
         {
-            HdBar.Value = p.Total > 0 ? (double)p.Done / p.Total : 0;
-            HdProgressText.Text = p.BytesPerSecond > 0 ? $"{p.Message} ({p.BytesPerSecond / 1024 / 1024:0.0} MB/s)" : p.Message;
-            if (p.FileTotal == 0) AddLog(p.Message); // the steps and retries; byte counts only show above the bar
+            var hd = Hd();
+            var progress = new Progress<HdProgress>(p =>
+            {
+                HdBar.Value = p.Total > 0 ? (double)p.Done / p.Total : 0;
+                HdProgressText.Text = p.BytesPerSecond > 0 ? $"{p.Message} ({p.BytesPerSecond / 1024 / 1024:0.0} MB/s)" : p.Message;
+                if (p.FileTotal == 0) AddLog(p.Message); // the steps and retries; byte counts only show above the bar
+            });
+            await Task.Run(() => hd.InstallAsync(progress));
         });
-        await Task.Run(() => hd.InstallAsync(progress));
-    });
+        RefreshHd();
+    }
 
-    private async void OnHdRestore(object sender, RoutedEventArgs e) => await RunJob(async () =>
+    private async void OnHdRestore(object sender, RoutedEventArgs e)
     {
-        var hd = Hd();
-        var progress = new Progress<HdProgress>(p => AddLog(p.Message));
-        var r = await Task.Run(() => hd.Restore(progress));
-        AddLog($"Standard graphics restored: {r.FilesRemoved} files removed"
-               + (r.ExeRestored ? ", original Wow.exe put back." : "."));
-    });
+        await RunJob(async () =>
+        {
+            var hd = Hd();
+            var progress = new Progress<HdProgress>(p => AddLog(p.Message));
+            var r = await Task.Run(() => hd.Restore(progress));
+            AddLog($"Standard graphics restored: {r.FilesRemoved} files removed"
+                   + (r.ExeRestored ? ", original Wow.exe put back." : "."));
+        });
+        RefreshHd();
+    }
 
     private void OnHdInfo(object sender, RoutedEventArgs e) => Open(_cfg.HdGraphics.InfoUrl);
 
