@@ -209,6 +209,10 @@ public sealed class HdInstaller
             // The handle is closed at once.
             using var exclusive = new FileStream(ExePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
         }
+        catch (FileNotFoundException)
+        {
+            // A missing Wow.exe is held by no process; Restore puts the backup in its place.
+        }
         catch (IOException)
         {
             throw new InvalidOperationException("Wow.exe is in use. Close World of Warcraft first, then try again.");

@@ -100,6 +100,16 @@ public class HdInstallerTests : TempFolder
     }
 
     [Fact]
+    public async Task Restore_WithWowExeMissing_PutsBackTheOriginal()
+    {
+        await Hd().InstallAsync();
+        File.Delete(Exe);
+
+        Assert.Equal(new HdRestoreResult(true, 1), Hd().Restore());
+        Assert.Equal(OriginalExe, File.ReadAllBytes(Exe));
+    }
+
+    [Fact]
     public async Task Install_WithADownloadThatIsNoMpq_StopsIncomplete_AndResumesLater()
     {
         _server.Files[ArchiveUrl] = new byte[5000];
