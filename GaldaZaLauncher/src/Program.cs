@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
 using GaldaZa.Launcher.Core;
@@ -15,7 +16,7 @@ public partial class App : Application
     /// <summary>The version of this launcher itself, handed to the self-update check to compare against
     /// what the update server offers.</summary>
     public static Version CurrentVersion =>
-        System.Reflection.Assembly.GetExecutingAssembly().GetName().Version ?? new Version(1, 0, 0, 0);
+        Assembly.GetExecutingAssembly().GetName().Version ?? new Version(1, 0, 0, 0);
 
     // Trail of the startup path, kept in memory as well as in selfupdate.log.
     public static readonly List<string> StartupLog = new();

@@ -183,7 +183,7 @@ public sealed class HdInstaller
         if (watermarked || existing.Count > 0)
             return new HdStatus(HdState.Foreign,
                 "This client already has HD/patched files that the launcher didn't install ("
-                + string.Join(", ", existing.Concat(watermarked ? new[] { "patched Wow.exe" } : System.Array.Empty<string>()))
+                + string.Join(", ", existing.Concat(watermarked ? new[] { "patched Wow.exe" } : Array.Empty<string>()))
                 + "). The launcher won't touch them." + extraRollback,
                 rollbacks);
 

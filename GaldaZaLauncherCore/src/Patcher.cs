@@ -1,5 +1,4 @@
-using System.Net.Http.Json;
-using System.Text.Json.Nodes;
+using System.Text.Json;
 
 namespace GaldaZa.Launcher.Core;
 
@@ -29,7 +28,7 @@ public sealed class Patcher
     public static PatchManifest Parse(string json)
     {
         // A leading BOM is stripped before deserializing.
-        var m = System.Text.Json.JsonSerializer.Deserialize<PatchManifest>(json.TrimStart('\uFEFF'), Json.Options)
+        var m = JsonSerializer.Deserialize<PatchManifest>(json.TrimStart('\uFEFF'), Json.Options)
                 ?? throw new InvalidDataException("Empty manifest");
         foreach (var f in m.Files)
         {
@@ -248,7 +247,7 @@ public sealed class Patcher
     private PatchState LoadState()
     {
         if (!File.Exists(StatePath)) return new PatchState();
-        var s = System.Text.Json.JsonSerializer.Deserialize<PatchState>(File.ReadAllText(StatePath), Json.Options)
+        var s = JsonSerializer.Deserialize<PatchState>(File.ReadAllText(StatePath), Json.Options)
                 ?? new PatchState();
         // OrdinalIgnoreCase even across a json round-trip
         s.Touched = new Dictionary<string, bool>(s.Touched, StringComparer.OrdinalIgnoreCase);
@@ -258,6 +257,6 @@ public sealed class Patcher
     private void SaveState(PatchState s)
     {
         Directory.CreateDirectory(Dir);
-        File.WriteAllText(StatePath, System.Text.Json.JsonSerializer.Serialize(s, Json.Options));
+        File.WriteAllText(StatePath, JsonSerializer.Serialize(s, Json.Options));
     }
 }

@@ -150,7 +150,7 @@ public static class Rename
         var names = new List<string>
         {
             OldExeName, OldExeName + ".old", OldExeName + ".download", OldExeName + ".update-state.json",
-            "DD-WoW.exe.migrate",
+            NewExeName + ".migrate",
         };
         foreach (var name in names)
         {

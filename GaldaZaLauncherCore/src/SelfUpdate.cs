@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -84,7 +85,7 @@ public sealed class SelfUpdater
                 return new SelfUpdateResult(false, "Launcher self-update disabled.");
 
             using var fetch = new HttpRequestMessage(HttpMethod.Get, manifestUrl);
-            fetch.Headers.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true };
+            fetch.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
             using var cts = new CancellationTokenSource(ManifestTimeout);
             using var resp = await _http.SendAsync(fetch, cts.Token);
             resp.EnsureSuccessStatusCode();
@@ -185,7 +186,7 @@ public sealed class SelfUpdater
         catch (UnauthorizedAccessException)
         {
             TryDelete(DownloadPath);
-            return new SelfUpdateResult(false, $"Launcher folder isn't writable, so it can't self-update. Move it to a folder you own (e.g. Desktop or Documents).");
+            return new SelfUpdateResult(false, "Launcher folder isn't writable, so it can't self-update. Move it to a folder you own (e.g. Desktop or Documents).");
         }
         catch (Exception ex)
         {

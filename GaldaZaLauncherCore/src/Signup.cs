@@ -80,7 +80,7 @@ namespace GaldaZa.Launcher.Core
                 // Username and invite are sent trimmed, matching what was validated; the password
                 // is sent exactly as typed.
                 using var res = await http.PostAsJsonAsync(url,
-                    new { username = username!.Trim(), password = password, invite = invite!.Trim() }, ct);
+                    new { username = username!.Trim(), password, invite = invite!.Trim() }, ct);
                 // A 2xx reply counts as success unless the body explicitly carries "ok": false.
                 string? err = null; bool okFlag = true;
                 try
