@@ -87,9 +87,9 @@ public partial class App : Application
         // A missing or unparsable value leaves the real version in place.
         if (pretend != "" && Version.TryParse(pretend, out var fake)) current = fake;
 
-        var swap = new SelfUpdater(new HttpClient(), self, Log);
+        var updater = new SelfUpdater(new HttpClient(), self, Log);
         // This runs before the rename and the update check, on every start.
-        swap.Cleanup(); // leftovers from a previous update
+        updater.Cleanup(); // leftovers from a previous update
 
         Log($"Launcher v{current.ToString(3)} starting as {Path.GetFileName(self)}.");
 
@@ -98,10 +98,10 @@ public partial class App : Application
         {
             if (Rename.IsLegacy(self))
             {
-                var mr = Rename.Migrate(self, ShortcutDirs(), new WshShortcuts(), Log);
-                Log(mr.Message);
+                var migration = Rename.Migrate(self, ShortcutDirs(), new WshShortcuts(), Log);
+                Log(migration.Message);
                 // If the relaunch fails, this copy goes on to the update check and its own window.
-                if (mr.Relaunch && Relaunch(mr.NewExe, args)) return true;
+                if (migration.Relaunch && Relaunch(migration.NewExe, args)) return true;
             }
             else Rename.CleanupLegacy(self, Log);
         }
@@ -119,7 +119,7 @@ public partial class App : Application
         // A URL on the command line takes precedence over the one in launcher.json.
         if (url == "") url = cfg.SelfUpdateUrl;
 
-        var result = await swap.RunAsync(url, current);
+        var result = await updater.RunAsync(url, current);
         Log(result.Message);
         if (!result.Updated) return false;
 
@@ -139,11 +139,11 @@ public partial class App : Application
     /// of decoys instead of the real desktop and Start Menu.</summary>
     private static IEnumerable<string> ShortcutDirs()
     {
-        var o = Environment.GetEnvironmentVariable("DD_LAUNCHER_SHORTCUT_DIRS");
+        var dirs = Environment.GetEnvironmentVariable("DD_LAUNCHER_SHORTCUT_DIRS");
         // A blank or whitespace-only value falls back to the defaults. Empty entries are dropped,
         // so "a; ;b" gives two folders.
-        if (!string.IsNullOrWhiteSpace(o))
-            return o.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (!string.IsNullOrWhiteSpace(dirs))
+            return dirs.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         return new[]
         {
             Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),

@@ -71,9 +71,9 @@ namespace GaldaZa.Launcher.Core
             string? username, string? password, string? confirm, string? invite,
             CancellationToken ct = default)
         {
-            var v = Validate(username, password, confirm, invite);
+            var reason = Validate(username, password, confirm, invite);
             // Invalid input returns without any network call.
-            if (v != null) return new Result(false, v);
+            if (reason != null) return new Result(false, reason);
 
             try
             {
